@@ -69,7 +69,7 @@ namespace ADBrowser
             StringFormat f = StringFormat.GenericTypographic;
             using (Font bold = new Font("Segoe UI", size, FontStyle.Bold))
             using (Font sup = new Font("Segoe UI", size * 0.55f))
-                return g.MeasureString("NORLENOR", bold, PointF.Empty, f).Width +
+                return g.MeasureString("KINGGARRELOR", bold, PointF.Empty, f).Width +
                        g.MeasureString("\u2122", sup, PointF.Empty, f).Width + 2f;
         }
     }
