@@ -99,6 +99,24 @@ namespace ADBrowser.Tests
         }
 
         [Fact]
+        public void ConnectDialogBuildsTheConnectionAsTyped()
+        {
+            using (ConnectForm d = new ConnectForm(1F))
+            {
+                TextBox[] box = d.Controls[0].Controls.OfType<TextBox>().ToArray();   // server, port, user, password
+                box[0].Text = "dc1";
+                Find<CheckBox>(d, x => true).Checked = true;
+                box[2].Text = " admin ";
+                box[3].Text = "pw ";
+                Conn c = d.Result();
+                Assert.Equal("dc1:636 (SSL) as admin", c.Describe());
+                Assert.Equal("pw ", c.Pass);
+                box[1].Text = "10389";
+                Assert.Equal("dc1:10389 (SSL) as admin", d.Result().Describe());
+            }
+        }
+
+        [Fact]
         public void FailedConnectShowsWhyAndTheWindowStaysUsable()
         {
             MainForm f = Connected();
