@@ -136,9 +136,12 @@ namespace ADBrowser
             if (h == "") { if (Ssl || !noport) h = Environment.GetEnvironmentVariable("USERDNSDOMAIN") ?? ""; }
             if (h == "") return "";
             // An explicit Port wins, SSL with no port gets 636, and plain LDAP with no port gets
-            // no suffix. For example, "dc1" with SSL gives "dc1:636", and "dc1" with plain port
-            // 389 gives "dc1:389".
+            // no suffix; a port typed in Server is kept unless Port replaces it. For example,
+            // "dc1" with SSL gives "dc1:636", "dc1:3269" with SSL gives "dc1:3269", and "dc1"
+            // with plain port 389 gives "dc1:389".
             int port = Port > 0 ? Port : (Ssl ? 636 : 0);
+            int c = h.IndexOf(':');
+            if (c > 0 && c == h.LastIndexOf(':')) { if (Port > 0) h = h.Substring(0, c); else port = 0; }
             return port > 0 ? h + ":" + port : h;
         }
         /* LDAP provider path for an object DN; escape '/' literally as '\/' */

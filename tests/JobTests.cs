@@ -96,6 +96,8 @@ namespace ADBrowser.Tests
             Assert.Equal("DC=example,DC=test", n.Dn);
             Assert.Equal("domain", n.Cls);
             Assert.Equal("Connected to " + StandIn.Describe(), f.status.Text);
+            f.Connect(new Conn { Server = "localhost:10390", Port = 10389 });   // the Port typed wins
+            Assert.StartsWith("Connected to localhost:10389 as ", f.status.Text);
         }
 
         [Fact]

@@ -16,6 +16,8 @@ namespace ADBrowser.Tests
             Assert.Equal("dc1:636", new Conn { Server = " dc1 ", Ssl = true }.Host());
             Assert.Equal("dc1:389", new Conn { Server = "dc1", Port = 389 }.Host());
             Assert.Equal("dc1:3268", new Conn { Server = "dc1:3268" }.Host());
+            Assert.Equal("dc1:3269", new Conn { Server = "dc1:3269", Ssl = true }.Host());
+            Assert.Equal("dc1:389", new Conn { Server = "dc1:3268", Port = 389 }.Host());
             string was = Environment.GetEnvironmentVariable("USERDNSDOMAIN");
             try
             {
