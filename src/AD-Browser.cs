@@ -51,7 +51,7 @@ namespace ADBrowser
             using (Font sup = new Font("Segoe UI", size * 0.55f))
             {
                 SizeF wK = g.MeasureString("KING", bold, PointF.Empty, f);
-                SizeF wW = g.MeasureString("GARRELOR", bold, PointF.Empty, f);
+                SizeF wG = g.MeasureString("GARRELOR", bold, PointF.Empty, f);
                 // All parts share one top edge, vertically centred on midY using the first part's
                 // height.
                 float y = midY - wK.Height / 2f;
@@ -59,7 +59,7 @@ namespace ADBrowser
                 using (SolidBrush t = new SolidBrush(Th.Text)) g.DrawString("GARRELOR", bold, t, x + wK.Width, y, f);
                 // The superscript sits 1 unit after the text, scaled by s so the gap grows with
                 // DPI.
-                using (SolidBrush a = new SolidBrush(Th.Accent)) g.DrawString("\u2122", sup, a, x + wK.Width + wW.Width + 1f * s, y, f);
+                using (SolidBrush a = new SolidBrush(Th.Accent)) g.DrawString("\u2122", sup, a, x + wK.Width + wG.Width + 1f * s, y, f);
             }
         }
 
