@@ -126,7 +126,7 @@ namespace ADBrowser
                 {
                     // Reading Name binds the entry, so the root DSE's attributes are loaded
                     // before Properties is read.
-                    string bound = root.Name;
+                    _ = root.Name;
                     nc = (string)root.Properties["defaultNamingContext"].Value;
                 }
                 using (DirectoryEntry e = c.Entry(nc)) cls = e.SchemaClassName;
